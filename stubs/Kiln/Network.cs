@@ -14,14 +14,14 @@ public static class Network
     public static IEnumerable<NetPeer> Peers =>
     [
         new(0, "server", true, new Dictionary<string, string>()),
-        new(1, "A", false, new Dictionary<string, string> { ["kiln.playeranim"] = PlayerAnimStates.GraphHash }),
+        new(Game.Player.Value, "A", false, new Dictionary<string, string> { ["kiln.playeranim"] = PlayerAnimStates.GraphHash }),
         .. Joined,
     ];
 
     /// <summary>A client's handshake: one with the mod runtime carries a graph hash, a vanilla one none.</summary>
     internal static string Join(string name, string hash)
     {
-        var peer = new NetPeer(Joined.Select(p => p.Id).Append(1).Max() + 1, name, false,
+        var peer = new NetPeer(Joined.Select(p => p.Id).Append(Game.Player.Value).Max() + 1, name, false,
             hash is null ? new Dictionary<string, string>() : new Dictionary<string, string> { ["kiln.playeranim"] = hash });
         if (hash is null)
         {

@@ -27,7 +27,8 @@ public sealed class CheckContext(string id, ModLog log)
     public EntityId Player => Game.Player;
     public ModLog Log { get; } = log;
     public string Id { get; } = id;
-    internal bool WaitsOnTester => _untils > 0 || _answer is { Task.IsCompleted: false };
+    private bool Asked => _answer is { Task.IsCompleted: false };
+    internal bool WaitsOnTester => _untils > 0 || Asked;
 
     public void Expect(bool condition, string what, string detail)
     {
@@ -81,7 +82,7 @@ public sealed class CheckContext(string id, ModLog log)
         {
             Game.Output.WriteLine("  " + Game.Act(line));
         }
-        else if (_answer is not { Task.IsCompleted: false })
+        else if (!Asked)
         {
             if (line != null)
             {
