@@ -237,10 +237,8 @@ public sealed class PlayerStatesMod : Mod
         {
             foreach (var item in new[] { "Weapon_T1_1H_SwordEpic_01", "Weapon_T1_2H_Staff_01", "Tool_Glider_T1" })
             {
-                var log = c.Log;
-                var id = c.Id;
                 var result = await Items.Give(c.Player, item, 1, null, GiveOptions.None);
-                log.Info($"{id}: gave {item}: {result}");
+                c.Log.Info($"{c.Id}: gave {item}: {result}");
             }
         }
 
