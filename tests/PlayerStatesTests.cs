@@ -90,7 +90,6 @@ public class PlayerStatesTests
     [InlineData("anim.second-player-sees", "join B\nyes\n", "passed")]
     [InlineData("anim.second-player-sees", "yes\n", "FAILED")]
     [InlineData("anim.differing-graph-refused", "join B 0123abcd\nyes\n", "passed")]
-    [InlineData("anim.vanilla-client", "vanilla B\nyes\n", "FAILED")]
     public void GuidedCheck(string id, string tester, string result)
     {
         var output = Run(id, tester);
@@ -111,7 +110,9 @@ public class PlayerStatesTests
         Assert.EndsWith("== anim.vanilla-client passed\n", Run("anim.vanilla-client", "vanilla B\nyes\n", ModSyncOff));
         var output = Run("anim.vanilla-client", "vanilla B\nleave B\nyes\n", ModSyncOff);
         Assert.Contains("expect FAILED: the vanilla client was still connected at the verdict", output);
-        Assert.Contains("B kicked", Run("anim.vanilla-client", "vanilla B\nyes\n"));
+        output = Run("anim.vanilla-client", "vanilla B\nyes\n");
+        Assert.Contains("B kicked", output);
+        Assert.EndsWith("== anim.vanilla-client FAILED\n", output);
     }
 
     [Fact]
